@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.ServiceModel;
+using AskiaFieldApiLib;
+using ILogWriter;
+
+namespace CodingService
+{
+    /// <summary>
+    /// Per-client record for question-change callbacks; the subscription list starts empty, so a
+    /// new client receives no updates until it subscribes.
+    /// </summary>
+    public class ClientCallBackInfo
+    {
+        public IPostCodingClient ClientCallbackChannel;
+        public string SessionID = String.Empty;
+        public List<UpdatedQuestionInfo> ClientSubscriptionLists = new List<UpdatedQuestionInfo>();
+
+    }  
+}
