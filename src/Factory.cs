@@ -1,6 +1,5 @@
 using System;
 using AskiaFieldApiLib;
-using ILogWriter;
 
 namespace CodingService
 {
@@ -21,9 +20,9 @@ namespace CodingService
         public static AskiaFieldApi GetAskiaFieldApiLib()
         {
             CodingService.Properties.Settings Settings = new CodingService.Properties.Settings();
-            // Resolves the class by CLSID, so the COM server must be registered for this process's
-            // bitness.
-            Type Type = Type.GetTypeFromCLSID(new Guid("C8C590E4-3690-417C-81BD-26732BA9CB42"));
+            // Resolves the class by CLSID among the field API assembly's types: there is no COM
+            // registry on this platform.
+            Type Type = Array.Find(typeof(AskiaFieldApi).Assembly.GetTypes(), type => type.GUID == new Guid("C8C590E4-3690-417C-81BD-26732BA9CB42"));
             AskiaFieldApi AskiaFieldApiLib = (AskiaFieldApi)Activator.CreateInstance(Type);
             AskiaFieldApiLib.FieldIPAddress = Settings.FieldIPAddress;
             AskiaFieldApiLib.FieldPort = Settings.FieldPort;
@@ -39,7 +38,7 @@ namespace CodingService
             // Activation fails if this CLSID is not registered; the cast throws if the object
             // lacks CodingCommand.
             Guid Guid = new Guid("E4415997-1F21-45E3-ABA8-A0C524AA1F78");
-            Type Type = Type.GetTypeFromCLSID(Guid);
+            Type Type = Array.Find(typeof(AskiaFieldApiLib.CodingCommand).Assembly.GetTypes(), type => type.GUID == Guid);
             Object Interface = Activator.CreateInstance(Type);
 
             return (AskiaFieldApiLib.CodingCommand) Interface;
