@@ -226,8 +226,7 @@ namespace AskiaFieldApiLib
         {
             lock (_lock)
             {
-                var survey = Survey(surveyID);
-                var interview = survey == null ? null : ById(survey.Elements("Interview"), interviewID);
+                var interview = Interview(surveyID, interviewID);
                 int code = Check(token, interview);
                 if (code == NoError)
                 {
@@ -264,7 +263,7 @@ namespace AskiaFieldApiLib
             {
                 var batch = (CodingCommand[])Unwrap(commands);
                 var project = ById(_field.Elements("Project"), projectID);
-                var interviews = batch.Select(c => Survey(c.lSurveyID)).Select((s, i) => s == null ? null : ById(s.Elements("Interview"), batch[i].lInterviewID)).ToArray();
+                var interviews = batch.Select(c => Interview(c.lSurveyID, c.lInterviewID)).ToArray();
                 int code = Check(token, interviews.Contains(null) ? null : project);
                 if (code != NoError)
                 {
@@ -277,8 +276,7 @@ namespace AskiaFieldApiLib
                     var answer = new XElement("Answer", new XAttribute("QuestionID", c.lQuestionID),
                         Items("Key", c.arrLoopIDs), Items("ModalityID", c.arrResponses),
                         c.strResponse == null ? null : new XElement("Value", c.strResponse));
-                    var keys = string.Join(",", answer.Elements("Key").Select(k => k.Value));
-                    var existing = interviews[i].Elements("Answer").FirstOrDefault(a => (int)a.Attribute("QuestionID") == c.lQuestionID && string.Join(",", a.Elements("Key").Select(k => k.Value)) == keys);
+                    var existing = interviews[i].Elements("Answer").FirstOrDefault(a => (int)a.Attribute("QuestionID") == c.lQuestionID && Keys(a) == Keys(answer));
                     if (existing != null)
                     {
                         existing.ReplaceWith(answer);
@@ -307,8 +305,9 @@ namespace AskiaFieldApiLib
                 int code = Check(token, _field);
                 if (code == NoError)
                 {
+                    DateTime from = Convert.ToDateTime(start), to = Convert.ToDateTime(end);
                     var sessions = _field.Elements("CodingSession").Where(s => (int)s.Attribute("AgentID") == agentID && (int)s.Attribute("ProjectID") == projectID
-                        && (DateTime)s.Attribute("Time") >= Convert.ToDateTime(start) && (DateTime)s.Attribute("Time") <= Convert.ToDateTime(end));
+                        && (DateTime)s.Attribute("Time") >= from && (DateTime)s.Attribute("Time") <= to);
                     xml = new XElement("Sessions", sessions.Select(s => new XElement("Session", s.Attributes()))).ToString();
                 }
                 return code;
@@ -341,6 +340,20 @@ namespace AskiaFieldApiLib
         private XElement Survey(int surveyID)
         {
             return ById(_field.Elements("Survey"), surveyID);
+        }
+
+        private XElement Interview(int surveyID, int interviewID)
+        {
+            var survey = Survey(surveyID);
+            return survey == null ? null : ById(survey.Elements("Interview"), interviewID);
+        }
+
+        /// <summary>
+        /// An answer's loop IDs, in order, as one string to compare answers by.
+        /// </summary>
+        private static string Keys(XElement answer)
+        {
+            return string.Join(",", answer.Elements("Key").Select(k => k.Value));
         }
 
         private static XElement ById(IEnumerable<XElement> elements, int id)
