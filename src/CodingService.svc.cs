@@ -84,8 +84,10 @@ namespace CodingService
                 var settings = new Settings();
                 if (EventLog.SourceExists(settings.EventLogSource))
                 {
-                    var log = new EventLog { Source = settings.EventLogSource };
-                    log.WriteEntry(msg, type, 1);
+                    using (var log = new EventLog { Source = settings.EventLogSource })
+                    {
+                        log.WriteEntry(msg, type, 1);
+                    }
                 }
             }
             catch(Exception)
@@ -604,6 +606,7 @@ namespace CodingService
                             }
                             else
                             {
+                                messageOut.Success = false;
                                 messageOut.eAskiaFieldAPIError = eAskiaFieldAPIErrors.eERR_UNKNOWN;
                                 messageOut.AskiaFaultInfo = "Received a null user identifier from the CCA";
                                 messageOut.FailedOnIndex = curIndex;
@@ -666,6 +669,7 @@ namespace CodingService
                         }
                         else
                         {
+                            messageOut.Success = false;
                             messageOut.eAskiaFieldAPIError = eAskiaFieldAPIErrors.eERR_UNKNOWN;
                             messageOut.AskiaFaultInfo = "Received a null user identifier from the CCA";
                         }
@@ -1175,13 +1179,18 @@ namespace CodingService
                 lock (_syncRoot)
                 {
                     ClientCallBackInfo clientInfo = null;
-                    // The first subscription for a token fixes its session ID and callback
-                    // channel. A later subscription on a new channel reuses the stored entry and
-                    // keeps the old callback.
+                    // The first subscription for a token creates its entry. A later subscription
+                    // reuses the entry and its watch lists, but takes the session ID and callback
+                    // of the channel it came on, so a client that reconnects is notified again.
                     if (!_ClientsCallbackInfo.TryGetValue(message.Token, out clientInfo))
                     {
                         clientInfo = new ClientCallBackInfo { SessionID = clientSessionID, ClientCallbackChannel = clientCallback };
                         _ClientsCallbackInfo[message.Token] = clientInfo;
+                    }
+                    else
+                    {
+                        clientInfo.SessionID = clientSessionID;
+                        clientInfo.ClientCallbackChannel = clientCallback;
                     }
 
                     var surveyInfo = clientInfo.ClientSubscriptionLists.FirstOrDefault(info => info.SurveyID == message.SurveyID);

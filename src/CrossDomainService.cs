@@ -19,11 +19,13 @@ namespace CodingService
                 #region Take the policy from our file
                 // Relative path resolves against the process current directory, which may differ
                 // from the service folder; a missing file throws.
-                FileStream fileStream = File.Open(@"ClientAccessPolicy.xml", FileMode.Open, FileAccess.Read, FileShare.Read);
-                XmlReader reader = XmlReader.Create(fileStream);
-                // MessageVersion.None sends the XML with no SOAP envelope; the stream stays open
-                // while the reply is written.
-                return Message.CreateMessage(MessageVersion.None, "", reader);
+                using (FileStream fileStream = File.Open(@"ClientAccessPolicy.xml", FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    XmlReader reader = XmlReader.Create(fileStream);
+                    // MessageVersion.None sends the XML with no SOAP envelope; the body is
+                    // buffered so that the file is closed before the reply is written.
+                    return Message.CreateMessage(MessageVersion.None, "", reader).CreateBufferedCopy(int.MaxValue).CreateMessage();
+                }
                 #endregion
             }
             catch (Exception ex)

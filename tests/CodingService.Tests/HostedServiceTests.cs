@@ -95,12 +95,17 @@ namespace CodingService.Tests
             Assert.Equal("4502-4534", policy.Descendants("socket-resource").Single().Attribute("port").Value);
         }
 
+        private static IPostCodingServiceDuplex Connect(Listener listener)
+        {
+            return new DuplexChannelFactory<IPostCodingServiceDuplex>(new InstanceContext(listener),
+                new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:4502/CodingService").CreateChannel();
+        }
+
         [Fact]
         public void SubscribersAreToldOfOtherTokensChangesToWatchedQuestions()
         {
             var listener = new Listener();
-            var duplex = new DuplexChannelFactory<IPostCodingServiceDuplex>(new InstanceContext(listener),
-                new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:4502/CodingService").CreateChannel();
+            var duplex = Connect(listener);
             var watcher = Login("alice");
             duplex.SubscribeToQuestionChanges(new SubscribeToQuestionChangesMsgIn { Token = watcher, SurveyID = 100, QuestionIDs = new long[] { 2, 3 } });
             Assert.Equal(1, _soap.GetListenersCount());
@@ -121,8 +126,19 @@ namespace CodingService.Tests
             duplex.UnSubscribeToQuestionChanges(new UnSubscribeToQuestionChangesMsgIn { Token = watcher, SurveyID = 100, QuestionIDs = new long[] { 2 } });
             _soap.UpdateMultipleQuestions(update);
             Assert.False(listener.Received.TryTake(out info, TimeSpan.FromSeconds(1)));
+
+            // Subscribing again with the same token on a new channel, then dropping the old one,
+            // brings the notifications back. (Mono's net.tcp listener can miss a connection made
+            // as it closes another, so the new channel is opened first.)
+            listener = new Listener();
+            var renewed = Connect(listener);
+            renewed.SubscribeToQuestionChanges(new SubscribeToQuestionChangesMsgIn { Token = watcher, SurveyID = 100, QuestionIDs = new long[] { 2 } });
             // Mono's net.tcp close handshake never completes, so the channel is aborted.
             ((IClientChannel)duplex).Abort();
+            _soap.UpdateMultipleQuestions(update);
+            Assert.True(listener.Received.TryTake(out info, TimeSpan.FromSeconds(10)));
+            Assert.Equal(new long[] { 2 }, info.QuestionIDs);
+            ((IClientChannel)renewed).Abort();
         }
     }
 }
