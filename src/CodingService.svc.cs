@@ -299,10 +299,9 @@ namespace CodingService
                             var project = (AskiaFieldApiLib.CodingProject)projects[i];
                             xmlProjects.Add(GetProjectElement(project));
 
-                            int role = roles[i];
                             var roleElement = new XElement("Role");
                             roleElement.Add(new XAttribute("projectID", project.lID));
-                            roleElement.Add(new XAttribute("role", role));
+                            roleElement.Add(new XAttribute("role", roles[i]));
                             xmlRoles.Add(roleElement);
                         }
                     }
@@ -334,7 +333,7 @@ namespace CodingService
                 var messageOut = new GetSurveyQuestionsMsgOut();
                 // An empty shortcut list asks the API for every question in the survey. A null
                 // Shortcuts throws ArgumentNullException here, before the API is called.
-                object shortcutsCSV = new VariantWrapper(message.Shortcuts.Select(shortcut => shortcut).ToArray()); // no shortcuts should return all
+                object shortcutsCSV = new VariantWrapper(message.Shortcuts.ToArray()); // no shortcuts should return all
                 object xmlString = new VariantWrapper("");
                 var errCode = FieldAPI.GetSurveyQuestionsAsXML(message.Token, (int)message.SurveyID, ref shortcutsCSV, ref xmlString);
                 messageOut.eAskiaFieldAPIError = Enum.IsDefined(typeof(eAskiaFieldAPIErrors), errCode) ? (eAskiaFieldAPIErrors)errCode : eAskiaFieldAPIErrors.eERR_BUSY;
@@ -780,9 +779,7 @@ namespace CodingService
 
         private static Version ParseVersionNumber(Assembly assembly)
         {
-            AssemblyName assemblyName = new AssemblyName(assembly.FullName);
-            var version = assemblyName.Version;
-            return version;
+            return new AssemblyName(assembly.FullName).Version;
         }
         /// <summary>
         /// Reports the version of this service's own assembly, not the field platform's.
@@ -884,8 +881,7 @@ namespace CodingService
                 {
                     messageOutStr = string.Format("Failed to obtain the agent list from the CCA - error code: {0}", errCode);
                 }
-                var resultStream = new MemoryStream(Encoding.UTF8.GetBytes(messageOutStr));
-                return resultStream;
+                return new MemoryStream(Encoding.UTF8.GetBytes(messageOutStr));
             }
             catch (Exception ex)
             {
@@ -926,7 +922,7 @@ namespace CodingService
                 object xmlString = new VariantWrapper("");
 
                 // Dates are boxed to object so the COM call receives them as VARIANTs.
-                var errCode = FieldAPI.GetCodingSessionsAsXML(message.Token, (int)message.AgentID, (int)message.ProjectID, (object)message.StartDate, (object)message.EndDate, ref xmlString);
+                var errCode = FieldAPI.GetCodingSessionsAsXML(message.Token, (int)message.AgentID, (int)message.ProjectID, message.StartDate, message.EndDate, ref xmlString);
                 messageOut.eAskiaFieldAPIError = Enum.IsDefined(typeof(eAskiaFieldAPIErrors), errCode) ? (eAskiaFieldAPIErrors)errCode : eAskiaFieldAPIErrors.eERR_BUSY;
                 if (messageOut.eAskiaFieldAPIError == eAskiaFieldAPIErrors.eNO_ERROR)
                 {
@@ -1060,8 +1056,7 @@ namespace CodingService
                     int[] idsArray = (int[])agentIDsObj;
                     if( idsArray != null )
                     {
-                        var idsWithFormattingChanges = from agentID in idsArray select Convert.ToInt64(agentID);
-                        messageOut.AgentIDs = idsWithFormattingChanges.ToArray(); // convert to an array
+                        messageOut.AgentIDs = (from agentID in idsArray select Convert.ToInt64(agentID)).ToArray();
                     }
                 }
                 else
