@@ -333,9 +333,9 @@ namespace CodingService
                 var messageOut = new GetSurveyQuestionsMsgOut();
                 // An empty shortcut list asks the API for every question in the survey. A null
                 // Shortcuts throws ArgumentNullException here, before the API is called.
-                object shortcutsCSV = new VariantWrapper(message.Shortcuts.ToArray()); // no shortcuts should return all
+                object shortcuts = new VariantWrapper(message.Shortcuts.ToArray()); // no shortcuts should return all
                 object xmlString = new VariantWrapper("");
-                var errCode = FieldAPI.GetSurveyQuestionsAsXML(message.Token, (int)message.SurveyID, ref shortcutsCSV, ref xmlString);
+                var errCode = FieldAPI.GetSurveyQuestionsAsXML(message.Token, (int)message.SurveyID, ref shortcuts, ref xmlString);
                 messageOut.eAskiaFieldAPIError = Enum.IsDefined(typeof(eAskiaFieldAPIErrors), errCode) ? (eAskiaFieldAPIErrors)errCode : eAskiaFieldAPIErrors.eERR_BUSY;
                 if (messageOut.eAskiaFieldAPIError == eAskiaFieldAPIErrors.eNO_ERROR)
                 {
