@@ -20,9 +20,7 @@ namespace CodingService
         public static AskiaFieldApi GetAskiaFieldApiLib()
         {
             CodingService.Properties.Settings settings = new CodingService.Properties.Settings();
-            // Resolves the class by CLSID among the field API assembly's types: there is no COM
-            // registry on this platform.
-            Type fieldApiType = Array.Find(typeof(AskiaFieldApi).Assembly.GetTypes(), type => type.GUID == new Guid("C8C590E4-3690-417C-81BD-26732BA9CB42"));
+            Type fieldApiType = GetTypeFromCLSID(new Guid("C8C590E4-3690-417C-81BD-26732BA9CB42"));
             AskiaFieldApi fieldApi = (AskiaFieldApi)Activator.CreateInstance(fieldApiType);
             fieldApi.FieldIPAddress = settings.FieldIPAddress;
             fieldApi.FieldPort = settings.FieldPort;
@@ -38,9 +36,18 @@ namespace CodingService
             // Activation fails if this CLSID is not registered; the cast throws if the object
             // lacks CodingCommand.
             Guid commandClassID = new Guid("E4415997-1F21-45E3-ABA8-A0C524AA1F78");
-            Type commandType = Array.Find(typeof(AskiaFieldApiLib.CodingCommand).Assembly.GetTypes(), type => type.GUID == commandClassID);
+            Type commandType = GetTypeFromCLSID(commandClassID);
 
             return (AskiaFieldApiLib.CodingCommand)Activator.CreateInstance(commandType);
+        }
+
+        /// <summary>
+        /// Resolves a class by CLSID among the field API assembly's types: there is no COM
+        /// registry on this platform.
+        /// </summary>
+        private static Type GetTypeFromCLSID(Guid clsid)
+        {
+            return Array.Find(typeof(AskiaFieldApi).Assembly.GetTypes(), type => type.GUID == clsid);
         }
         #endregion
     }
